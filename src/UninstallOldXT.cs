@@ -117,6 +117,7 @@ namespace ZaldaTra
                                                 //@"C:\MSOCache\All Users\{e77cd9e0-58e4-4149-91db-72bf1daf77b9}-106400200\Setup.exe" /uninstall ProductCode={e77cd9e0-58e4-4149-91db-72bf1daf77b9}
                                                 //Call the uninstall 
                                                 ExecuteUninstall((string)uninstallString);
+                                                ExecuteRepairOfNikonTISDK();
                                                 // Setting found stops the outer loop at its next
                                                 // subkey. The break only leaves the
                                                 // InstallProperties loop, so the remaining product

@@ -34,6 +34,8 @@ public class UninstallOldXTTests
     private string Run(string registry)
     {
         Directory.CreateDirectory(LogFolder);
+        const string repair = "ProgramFiles/ObsaRo/DrasazoXT/NewXMLFiles/NikonTiSDK.msi";
+        File.Copy(Path.Combine(Root, "stubs", repair), Path.Combine(temp, repair));
         string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         var info = new ProcessStartInfo("mono", Path.Combine(Root, "src/bin", configuration, "net48/UninstallOldXT.exe"))
         {
@@ -57,13 +59,13 @@ public class UninstallOldXTTests
 
         string output = Run(CopyRegistry());
 
-        Assert.Equal("MsiExec.exe /q /x" + Code + "\n", output);
+        Assert.Equal("MsiExec.exe /q /x" + Code + "\nNikonTiSDK.msi /q\n", output);
         string log = File.ReadAllText(LogPath);
         Assert.StartsWith("earlier line\nSearching (the registry for)and executing DrasazoXT's Uninstall string for IxleRix\n", log);
         int starting = log.IndexOf("\nStarting MsiExec.exe /q /x" + Code + " at ");
         int finished = log.IndexOf("\nFinished MsiExec.exe /q /x" + Code + " at ");
         Assert.True(starting > 0 && finished > starting, log);
-        Assert.EndsWith("\nUninstaller finished\n", log);
+        Assert.EndsWith("\nRepairing Nikon Ti SDK installation...\nUninstaller finished\n", log);
     }
 
     [Fact]
@@ -81,6 +83,7 @@ public class UninstallOldXTTests
         string log = File.ReadAllText(LogPath);
         Assert.Contains("searching  Products\n", log);
         Assert.DoesNotContain("Starting", log);
+        Assert.DoesNotContain("Repairing", log);
         Assert.EndsWith("\nUninstaller finished\n", log);
     }
 
