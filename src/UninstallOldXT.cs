@@ -190,6 +190,7 @@ namespace ZaldaTra
                 {
                     Thread.Sleep(500);
                 }
+                p.Close();
                 logger.WriteToLog("Finished " + program + " " + programArguments + " at " + DateTime.Now);
             }
             catch (Exception ex)
@@ -210,7 +211,7 @@ namespace ZaldaTra
 
                 // Nothing waits for this process to finish. The relative file name resolves
                 // against the current directory that Main sets.
-                Process.Start(fileName, arguments);
+                Process.Start(fileName, arguments)?.Close();
 
             }
             catch (Exception ex)
