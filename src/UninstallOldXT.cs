@@ -111,6 +111,7 @@ namespace ZaldaTra
 
                                                 //We have found old DrasazoXT kill it....
                                                 Object uninstallString = productSubKeyRegistry.GetValue("UninstallString");
+                                                productSubKeyRegistry.Close();
 
                                                 logger.WriteToLog("Uninstalling DrasazoXT....Uninstall string is  " + (string)uninstallString);
                                                 //We will get a string that has 
@@ -126,12 +127,17 @@ namespace ZaldaTra
                                                 break;
                                             }
                                         }
+                                        productSubKeyRegistry.Close();
                                     }
                                 }//We have found an install properties registry folder
+                                productKeyRegistry.Close();
                             }//go through all products
+                            subsubkeyRegistry.Close();
                         }
                     }//go key by key
+                    subkeyRegistry.Close();
                 }
+                HKLM.Close();
             }
             catch (Exception ex)
             {
