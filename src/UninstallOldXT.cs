@@ -48,13 +48,11 @@ namespace ZaldaTra
 
                 bool found = false;
                 //Run the old uninstall to remove the drivers
-                RegistryKey HKLM = Registry.LocalMachine;
-                string softwarePublisher = kSoftwareInstallationFolder;
                 // OpenSubKey returns null when the key is absent or cannot be read, so
                 // GetSubKeyNames would throw. The catch logs that failure and the run ends with
                 // "Uninstaller finished".
-                HKLM = HKLM.OpenSubKey(softwarePublisher);
-                string[] subkeys = HKLM.GetSubKeyNames();
+                RegistryKey userDataKey = Registry.LocalMachine.OpenSubKey(kSoftwareInstallationFolder);
+                string[] subkeys = userDataKey.GetSubKeyNames();
 
                 logger.WriteToLog("Searching (the registry for)and executing DrasazoXT's Uninstall string for IxleRix");
                 foreach (string subkey in subkeys)
@@ -69,7 +67,7 @@ namespace ZaldaTra
                     logger.WriteToLog(" ");
                     logger.WriteToLog("***");
                     logger.WriteToLog("searching Key " + subkey);
-                    RegistryKey subkeyRegistry = HKLM.OpenSubKey(subkey);
+                    RegistryKey subkeyRegistry = userDataKey.OpenSubKey(subkey);
 
                     string[] subsubkeyNames = subkeyRegistry.GetSubKeyNames();
 
@@ -137,7 +135,7 @@ namespace ZaldaTra
                     }//go key by key
                     subkeyRegistry.Close();
                 }
-                HKLM.Close();
+                userDataKey.Close();
             }
             catch (Exception ex)
             {
