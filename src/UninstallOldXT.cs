@@ -149,7 +149,6 @@ namespace ZaldaTra
 
         private static void ExecuteUninstall(string uninstallString)
         {
-            Process proc = new Process();
             try
             {
 
@@ -205,17 +204,13 @@ namespace ZaldaTra
 
         private static void ExecuteRepairOfNikonTISDK()
         {
-            Process proc = new Process();
             try
             {
-                string fileName = UninstallOldXT.nikonTISDKRepairInstall;
-                string arguments = "/q";
-
                 logger.WriteToLog("Repairing Nikon Ti SDK installation...");
 
                 // Nothing waits for this process to finish. The relative file name resolves
                 // against the current directory that Main sets.
-                Process.Start(fileName, arguments)?.Close();
+                Process.Start(nikonTISDKRepairInstall, "/q")?.Close();
 
             }
             catch (Exception ex)
