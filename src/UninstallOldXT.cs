@@ -108,14 +108,14 @@ namespace ZaldaTra
                                                 logger.WriteToLog("Found DrasazoXT for  IxleRix");
 
                                                 //We have found old DrasazoXT kill it....
-                                                Object uninstallString = productSubKeyRegistry.GetValue("UninstallString");
+                                                string uninstallString = (string)productSubKeyRegistry.GetValue("UninstallString");
                                                 productSubKeyRegistry.Close();
 
-                                                logger.WriteToLog("Uninstalling DrasazoXT....Uninstall string is  " + (string)uninstallString);
+                                                logger.WriteToLog("Uninstalling DrasazoXT....Uninstall string is  " + uninstallString);
                                                 //We will get a string that has 
                                                 //@"C:\MSOCache\All Users\{e77cd9e0-58e4-4149-91db-72bf1daf77b9}-106400200\Setup.exe" /uninstall ProductCode={e77cd9e0-58e4-4149-91db-72bf1daf77b9}
                                                 //Call the uninstall 
-                                                ExecuteUninstall((string)uninstallString);
+                                                ExecuteUninstall(uninstallString);
                                                 ExecuteRepairOfNikonTISDK();
                                                 // Setting found stops the outer loop at its next
                                                 // subkey. The break only leaves the
@@ -151,9 +151,6 @@ namespace ZaldaTra
         {
             try
             {
-
-                program = string.Empty;
-                string programArgument = string.Empty;
                 // Splits on the first space, so an executable path that itself contains spaces is
                 // cut short. IndexOf returns -1 when there is no space, and Substring then throws,
                 // which is caught and logged below.
@@ -162,7 +159,7 @@ namespace ZaldaTra
                 // trailing text after the closing brace also goes into the arguments.
                 int programArgumentIndex = uninstallString.IndexOf("{");
                 program = uninstallString.Substring(0, programIndex);
-                programArgument = uninstallString.Substring(programArgumentIndex, uninstallString.Length - programArgumentIndex);
+                string programArgument = uninstallString.Substring(programArgumentIndex, uninstallString.Length - programArgumentIndex);
                 // The braced product code is appended straight after /x with no space, giving "/q
                 // /x{...}" for a quiet removal of that product.
                 programArguments = "/q /x" + programArgument;
